@@ -1,0 +1,548 @@
+using System;
+using System.Drawing;
+using System.Resources;
+using System.Threading;
+using System.ComponentModel;
+using System.Windows.Forms;
+using System.Drawing.Printing;
+using System.Runtime.InteropServices;
+
+namespace MkeyReport
+{
+	public partial class MainForm : Form
+	{
+		[DllImport("user32.dll", EntryPoint = "MessageBox")]
+		static extern unsafe int MessageBoxA(void *hWnd, string lpText, string lpCaption, uint uType);
+
+		private const uint	MB_YESNOCANCEL = 3;
+		private const int	IDYES = 6, IDCANCEL = 2;
+		private const int	VK_INSERT = 0x2D;
+		private const uint	KEYEVENTF_EXTENDEDKEY = 1, KEYEVENTF_KEYUP = 2;
+
+		public static bool	PortOK;
+
+		private bool	PortCheckIsDone = true, ITLFoundByAuto = false;
+		private int	timerCnt, ActivePortNo = 0;
+		private MainMenu	mnuMain;
+		private System.Windows.Forms.Timer		timer;
+		private MenuItem	mnuAutoDetect;
+		private System.IO.StringReader	streamToPrint;
+		private MenuItem 	mnuFile;
+		private MenuItem 		mnuFileOpen;
+		private MenuItem 		mnuFileSave;
+		private MenuItem 		mnuFileFlush;
+		private MenuItem 		mnuFilePrint;
+		private MenuItem 		mnuExit;
+		private OpenFileDialog 	DlgOpenFile;
+		private SaveFileDialog 	DlgSaveFile;
+		private PrintDialog 	DlgPrint;
+		private PrintDocument 		toPrintDoc;
+		private MenuItem 	mnuCapture;
+		private MenuItem 		mnuCapEnable;
+		private MenuItem 		mnuCapDisable;
+			private MenuItem		mnuCaptureSelected;
+		private MenuItem 	mnuSetting;
+		private MenuItem 		mnuPort;
+		private MenuItem 			mnuPortItem1;
+			private MenuItem			mnuPortSelected;
+		private MenuItem 		mnuBaud;
+		private MenuItem 			mnuBaud96;
+		private MenuItem 			mnuBaud192;
+		private MenuItem 			mnuBaud384;
+		private MenuItem 			mnuBaud576;
+			private MenuItem			mnuBaudSelected;
+		private	MenuItem		mnuGoOffline;
+		private MenuItem 	mnuHelp;
+		private MenuItem 		mnuHelpGen;
+		private MenuItem			mnuHelpGen950C;
+		private MenuItem			mnuHelpGen950;
+		private MenuItem 		mnuHelpReport;
+		private MenuItem 		mnuHelpAbout;
+		private RichTextBox		txtStatus;
+		private System.ComponentModel.IContainer components;
+		private RichTextBox 	txtCapScreen;
+
+		protected override void Dispose(bool disposing)
+		{
+			// The port is released before any component is disposed, on both the disposing and the
+			// finalizer path.
+			Module.SioDone(ActivePortNo);
+
+			if( disposing )
+			{
+				if (components != null) 
+				{
+					components.Dispose();
+				}
+			}
+			base.Dispose(disposing);
+		}
+
+		#region Windows Form Designer generated code
+		private void InitializeComponent()
+		{
+			this.components = new System.ComponentModel.Container();
+			this.mnuMain = new System.Windows.Forms.MainMenu();
+			this.mnuFile = new System.Windows.Forms.MenuItem();
+			this.mnuFileOpen = new System.Windows.Forms.MenuItem();
+			this.mnuFileSave = new System.Windows.Forms.MenuItem();
+			this.mnuFileFlush = new System.Windows.Forms.MenuItem();
+			this.mnuFilePrint = new System.Windows.Forms.MenuItem();
+			this.mnuExit = new System.Windows.Forms.MenuItem();
+			this.mnuCapture = new System.Windows.Forms.MenuItem();
+			this.mnuCapEnable = new System.Windows.Forms.MenuItem();
+			this.mnuCapDisable = new System.Windows.Forms.MenuItem();
+			this.mnuSetting = new System.Windows.Forms.MenuItem();
+			this.mnuPort = new System.Windows.Forms.MenuItem();
+			this.mnuPortItem1 = new System.Windows.Forms.MenuItem();
+			this.mnuBaud = new System.Windows.Forms.MenuItem();
+			this.mnuBaud96 = new System.Windows.Forms.MenuItem();
+			this.mnuBaud192 = new System.Windows.Forms.MenuItem();
+			this.mnuBaud384 = new System.Windows.Forms.MenuItem();
+			this.mnuBaud576 = new System.Windows.Forms.MenuItem();
+			this.mnuAutoDetect = new System.Windows.Forms.MenuItem();
+			this.mnuGoOffline = new System.Windows.Forms.MenuItem();
+			this.mnuHelp = new System.Windows.Forms.MenuItem();
+			this.mnuHelpGen = new System.Windows.Forms.MenuItem();
+			this.mnuHelpGen950C = new System.Windows.Forms.MenuItem();
+			this.mnuHelpGen950 = new System.Windows.Forms.MenuItem();
+			this.mnuHelpReport = new System.Windows.Forms.MenuItem();
+			this.mnuHelpAbout = new System.Windows.Forms.MenuItem();
+			this.DlgOpenFile = new System.Windows.Forms.OpenFileDialog();
+			this.DlgSaveFile = new System.Windows.Forms.SaveFileDialog();
+			this.txtStatus = new System.Windows.Forms.RichTextBox();
+			this.txtCapScreen = new System.Windows.Forms.RichTextBox();
+			this.DlgPrint = new System.Windows.Forms.PrintDialog();
+			this.toPrintDoc = new System.Drawing.Printing.PrintDocument();
+			this.timer = new System.Windows.Forms.Timer(this.components);
+			this.SuspendLayout();
+			// 
+			// mnuMain
+			// 
+			this.mnuMain.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																					this.mnuFile,
+																					this.mnuCapture,
+																					this.mnuSetting,
+																					this.mnuHelp});
+			// 
+			// mnuFile
+			// 
+			this.mnuFile.DefaultItem = true;
+			this.mnuFile.Index = 0;
+			this.mnuFile.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																					this.mnuFileOpen,
+																					this.mnuFileSave,
+																					this.mnuFileFlush,
+																					this.mnuFilePrint,
+																					this.mnuExit});
+			this.mnuFile.Text = "&File";
+			// 
+			// mnuFileOpen
+			// 
+			this.mnuFileOpen.Index = 0;
+			this.mnuFileOpen.Shortcut = System.Windows.Forms.Shortcut.CtrlO;
+			this.mnuFileOpen.Text = "&Open Captured File";
+			this.mnuFileOpen.Click += new System.EventHandler(this.mnuFile_Click);
+			// 
+			// mnuFileSave
+			// 
+			this.mnuFileSave.Index = 1;
+			this.mnuFileSave.Shortcut = System.Windows.Forms.Shortcut.CtrlS;
+			this.mnuFileSave.Text = "&Save Capture to File";
+			this.mnuFileSave.Click += new System.EventHandler(this.mnuFile_Click);
+			// 
+			// mnuFileFlush
+			// 
+			this.mnuFileFlush.Index = 2;
+			this.mnuFileFlush.Shortcut = System.Windows.Forms.Shortcut.CtrlF;
+			this.mnuFileFlush.Text = "&Flush Capture Screen";
+			this.mnuFileFlush.Click += new System.EventHandler(this.mnuFile_Click);
+			// 
+			// mnuFilePrint
+			// 
+			this.mnuFilePrint.Index = 3;
+			this.mnuFilePrint.Shortcut = System.Windows.Forms.Shortcut.CtrlP;
+			this.mnuFilePrint.Text = "Print Master Key Report";
+			this.mnuFilePrint.Click += new System.EventHandler(this.mnuFile_Click);
+			// 
+			// mnuExit
+			// 
+			this.mnuExit.Index = 4;
+			this.mnuExit.Shortcut = System.Windows.Forms.Shortcut.CtrlX;
+			this.mnuExit.Text = "E&xit";
+			this.mnuExit.Click += new System.EventHandler(this.mnuFile_Click);
+			// 
+			// mnuCapture
+			// 
+			this.mnuCapture.DefaultItem = true;
+			this.mnuCapture.Index = 1;
+			this.mnuCapture.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																					  this.mnuCapEnable,
+																					  this.mnuCapDisable});
+			this.mnuCapture.Text = "&Capture";
+			// 
+			// mnuCapEnable
+			// 
+			this.mnuCapEnable.Index = 0;
+			this.mnuCapEnable.Shortcut = System.Windows.Forms.Shortcut.CtrlE;
+			this.mnuCapEnable.Text = "&Enable Capture";
+			this.mnuCapEnable.Click += new System.EventHandler(this.mnuCapture_Click);
+			// 
+			// mnuCapDisable
+			// 
+			this.mnuCapDisable.Checked = true;
+			this.mnuCapDisable.DefaultItem = true;
+			this.mnuCapDisable.Enabled = false;
+			this.mnuCapDisable.Index = 1;
+			this.mnuCapDisable.Shortcut = System.Windows.Forms.Shortcut.CtrlD;
+			this.mnuCapDisable.Text = "&Disable Capture";
+			this.mnuCapDisable.Click += new System.EventHandler(this.mnuCapture_Click);
+			// 
+			// mnuSetting
+			// 
+			this.mnuSetting.DefaultItem = true;
+			this.mnuSetting.Index = 2;
+			this.mnuSetting.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																					  this.mnuPort,
+																					  this.mnuBaud,
+																					  this.mnuAutoDetect,
+																					  this.mnuGoOffline});
+			this.mnuSetting.Text = "&Settings";
+			// 
+			// mnuPort
+			// 
+			this.mnuPort.Index = 0;
+			this.mnuPort.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																					this.mnuPortItem1});
+			this.mnuPort.Text = "Port";
+			this.mnuPort.Select += new System.EventHandler(this.mnuPort_Select);
+			// 
+			// mnuPortItem1
+			// 
+			this.mnuPortItem1.Checked = true;
+			this.mnuPortItem1.DefaultItem = true;
+			this.mnuPortItem1.Index = 0;
+			this.mnuPortItem1.Text = "COM1";
+			this.mnuPortItem1.Click += new System.EventHandler(this.mnuPortItem_Click);
+			// 
+			// mnuBaud
+			// 
+			this.mnuBaud.Index = 1;
+			this.mnuBaud.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																					this.mnuBaud96,
+																					this.mnuBaud192,
+																					this.mnuBaud384,
+																					this.mnuBaud576});
+			this.mnuBaud.Text = "Baud";
+			// 
+			// mnuBaud96
+			// 
+			this.mnuBaud96.Checked = true;
+			this.mnuBaud96.DefaultItem = true;
+			this.mnuBaud96.Index = 0;
+			this.mnuBaud96.Text = "9600";
+			this.mnuBaud96.Click += new System.EventHandler(this.mnuBaud_Click);
+			// 
+			// mnuBaud192
+			// 
+			this.mnuBaud192.Enabled = false;
+			this.mnuBaud192.Index = 1;
+			this.mnuBaud192.Text = "19200";
+			this.mnuBaud192.Click += new System.EventHandler(this.mnuBaud_Click);
+			// 
+			// mnuBaud384
+			// 
+			this.mnuBaud384.Enabled = false;
+			this.mnuBaud384.Index = 2;
+			this.mnuBaud384.Text = "38400";
+			this.mnuBaud384.Click += new System.EventHandler(this.mnuBaud_Click);
+			// 
+			// mnuBaud576
+			// 
+			this.mnuBaud576.Enabled = false;
+			this.mnuBaud576.Index = 3;
+			this.mnuBaud576.Text = "57600";
+			this.mnuBaud576.Click += new System.EventHandler(this.mnuBaud_Click);
+			// 
+			// mnuAutoDetect
+			// 
+			this.mnuAutoDetect.Index = 2;
+			this.mnuAutoDetect.Text = "Auto Detect";
+			this.mnuAutoDetect.Click += new System.EventHandler(this.mnuAutoDetect_Click);
+			// 
+			// mnuGoOffline
+			// 
+			this.mnuGoOffline.Index = 3;
+			this.mnuGoOffline.Text = "Go Offline";
+			this.mnuGoOffline.Click += new System.EventHandler(this.mnuGoOffline_Click);
+			// 
+			// mnuHelp
+			// 
+			this.mnuHelp.DefaultItem = true;
+			this.mnuHelp.Index = 3;
+			this.mnuHelp.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																					this.mnuHelpGen,
+																					this.mnuHelpReport,
+																					this.mnuHelpAbout});
+			this.mnuHelp.Text = "&Help";
+			// 
+			// mnuHelpGen
+			// 
+			this.mnuHelpGen.Index = 0;
+			this.mnuHelpGen.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																					   this.mnuHelpGen950C,
+																					   this.mnuHelpGen950});
+			this.mnuHelpGen.Text = "ITL Master Key Generation";
+			// 
+			// mnuHelpGen950C
+			// 
+			this.mnuHelpGen950C.Index = 0;
+			this.mnuHelpGen950C.Shortcut = System.Windows.Forms.Shortcut.CtrlH;
+			this.mnuHelpGen950C.Text = "ITL 950C Master Key";
+			this.mnuHelpGen950C.Click += new System.EventHandler(this.mnuHelp_Click);
+			// 
+			// mnuHelpGen950
+			// 
+			this.mnuHelpGen950.Index = 1;
+			this.mnuHelpGen950.Shortcut = System.Windows.Forms.Shortcut.CtrlM;
+			this.mnuHelpGen950.Text = "ITL 950  Master Key";
+			this.mnuHelpGen950.Click += new System.EventHandler(this.mnuHelp_Click);
+			// 
+			// mnuHelpReport
+			// 
+			this.mnuHelpReport.Index = 1;
+			this.mnuHelpReport.Shortcut = System.Windows.Forms.Shortcut.CtrlR;
+			this.mnuHelpReport.Text = "Master Key Report Print Form";
+			this.mnuHelpReport.Click += new System.EventHandler(this.mnuHelp_Click);
+			// 
+			// mnuHelpAbout
+			// 
+			this.mnuHelpAbout.Index = 2;
+			this.mnuHelpAbout.Shortcut = System.Windows.Forms.Shortcut.CtrlA;
+			this.mnuHelpAbout.Text = "&About";
+			this.mnuHelpAbout.Click += new System.EventHandler(this.mnuHelp_Click);
+			// 
+			// DlgOpenFile
+			// 
+			this.DlgOpenFile.Title = "Open Captured File";
+			this.DlgOpenFile.FileOk += new CancelEventHandler(this.DlgOpenFile_FileOk);
+			// 
+			// DlgSaveFile
+			// 
+			this.DlgSaveFile.Title = "Save Capture to File";
+			this.DlgSaveFile.FileOk += new CancelEventHandler(this.DlgSaveFile_FileOk);
+			// 
+			// txtStatus
+			// 
+			this.txtStatus.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
+			this.txtStatus.Font = new System.Drawing.Font("Microsoft Sans Serif", 9F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((System.Byte)(0)));
+			this.txtStatus.ForeColor = System.Drawing.Color.Blue;
+			this.txtStatus.ImeMode = System.Windows.Forms.ImeMode.Off;
+			this.txtStatus.Location = new System.Drawing.Point(0, 361);
+			this.txtStatus.Name = "txtStatus";
+			this.txtStatus.ReadOnly = true;
+			this.txtStatus.ScrollBars = System.Windows.Forms.RichTextBoxScrollBars.Vertical;
+			this.txtStatus.Size = new System.Drawing.Size(674, 26);
+			this.txtStatus.TabIndex = 2;
+			this.txtStatus.TabStop = false;
+			this.txtStatus.Text = "ITL Machine is OFFLINE. Select Enable in Capture menu to connect to Machine.";
+			// 
+			// txtCapScreen
+			// 
+			this.txtCapScreen.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
+			this.txtCapScreen.Font = new System.Drawing.Font("Courier New", 9.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((System.Byte)(0)));
+			this.txtCapScreen.ImeMode = System.Windows.Forms.ImeMode.Off;
+			this.txtCapScreen.Location = new System.Drawing.Point(0, 0);
+			this.txtCapScreen.Name = "txtCapScreen";
+			this.txtCapScreen.ScrollBars = System.Windows.Forms.RichTextBoxScrollBars.ForcedVertical;
+			this.txtCapScreen.Size = new System.Drawing.Size(674, 361);
+			this.txtCapScreen.TabIndex = 3;
+			this.txtCapScreen.Text = "";
+			this.txtCapScreen.Enter += new System.EventHandler(this.txtCapScreen_Enter);
+			// 
+			// toPrintDoc
+			// 
+			this.toPrintDoc.PrintPage += new System.Drawing.Printing.PrintPageEventHandler(this.toPrintDoc_PrintPage);
+			// 
+			// timer
+			// 
+			this.timer.Tick += new System.EventHandler(this.timer_Tick);
+			// 
+			// MainForm
+			// 
+			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
+			this.BackColor = System.Drawing.SystemColors.ActiveCaptionText;
+			this.ClientSize = new System.Drawing.Size(674, 386);
+			this.Controls.Add(this.txtCapScreen);
+			this.Controls.Add(this.txtStatus);
+			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.Fixed3D;
+			this.MaximizeBox = false;
+			this.Menu = this.mnuMain;
+			this.Name = "MainForm";
+			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
+			this.Text = "ITL950 Master Key Capture-Viewer";
+			this.ResumeLayout(false);
+		}
+		#endregion
+
+		#region ITL950
+		public static void SendIdCmdToComPort()
+		{
+			// The thread's name must hold the port number as digits, or int.Parse throws.
+			Module.SioPutc(int.Parse(System.Threading.Thread.CurrentThread.Name), 'L');
+			PortOK = true;
+		}
+
+		private unsafe void mnuFile_Click(object sender, System.EventArgs e)
+		{
+			if ( sender == mnuFileOpen )
+			{
+				DlgOpenFile.ShowDialog();
+			}
+			else if( sender == mnuFileSave )
+			{
+				// Saving is offered only when there is text that has been edited since it was last
+				// loaded or saved.
+				if( txtCapScreen.Text != "" && txtCapScreen.Modified == true )
+				{
+					// The save dialog is pre-filled with the last opened file name, which is
+					// cleared when the screen is flushed.
+					DlgSaveFile.FileName = DlgOpenFile.FileName;
+					DlgSaveFile.ShowDialog();
+				}
+			}
+			else if( sender == mnuFileFlush )
+			{
+				if( txtCapScreen.Text != "" )
+				{
+					txtCapScreen.Clear();
+					DlgOpenFile.FileName = "";
+				}
+			}
+			else if( sender == mnuFilePrint )
+			{
+				if( txtCapScreen.Text != "" )
+				{
+					// The reader is consumed by successive PrintPage calls, so it must be rebuilt
+					// before each print job or the second print would be empty.
+					streamToPrint = new System.IO.StringReader(txtCapScreen.Text);
+					DlgPrint.Document = toPrintDoc;
+					if (DlgPrint.ShowDialog() == DialogResult.OK)
+					  toPrintDoc.Print();
+				}
+			}
+			else 
+			{
+				if ( txtCapScreen.Modified == true )
+				{
+					// Unlike the other items, Exit asks before quitting when the capture has
+					// unsaved edits.
+					int	ret = MessageBoxA (null, "Save the modified Capture to File?", "Master Key Capture-Viewer", MB_YESNOCANCEL);
+					if ( ret == IDYES )
+						ret = (int)DlgSaveFile.ShowDialog();
+					// A cancelled save dialog returns DialogResult.Cancel, which has the same
+					// value (2) as IDCANCEL. So cancelling either the message box or the dialog
+					// keeps the application open.
+					if ( ret == IDCANCEL )
+						return;
+				}
+            
+				Application.Exit();
+			}
+		}
+
+		private void DlgOpenFile_FileOk(object sender, CancelEventArgs e)
+		{
+			txtCapScreen.LoadFile(DlgOpenFile.FileName);
+			// LoadFile marks the box as modified, so the flag is reset here, and again after
+			// saving below, to keep Exit from prompting.
+			txtCapScreen.Modified = false;
+		}
+
+		private void DlgSaveFile_FileOk(object sender, CancelEventArgs e)
+		{
+			txtCapScreen.SaveFile(DlgSaveFile.FileName);
+			txtCapScreen.Modified = false;
+		}
+
+		private void toPrintDoc_PrintPage(object sender, PrintPageEventArgs e)
+		{
+			string lineToPrint = null;
+			// This is the number of lines that fit on one page. With a 900-unit margin height and
+			// a 15-unit font it is 60, so lines 0 to 59 print.
+			float FontHeight = (float)e.MarginBounds.Height / (float)txtCapScreen.Font.Height;
+			int i = 0;
+
+			lineToPrint = streamToPrint.ReadLine();
+			while (i < FontHeight && lineToPrint != null)
+			{
+				// Each line is placed one font height below the previous one, starting 75 units
+				// down and 75 units in. With a 15-unit font, line 3 on the page sits at 15*2+75 =
+				// 105.
+				float yPos = (float)(txtCapScreen.Font.Height * i + 75);
+				e.Graphics.DrawString (lineToPrint, txtCapScreen.Font, Brushes.Black, 75, yPos, new StringFormat());
+				i++;
+				// No further line is read once the page is full. The line already read stays in
+				// lineToPrint, so the next page begins with it and nothing is skipped.
+				if (i < FontHeight)  
+					lineToPrint = streamToPrint.ReadLine();
+			}
+
+			// A line left over after the loop means the page filled up, so another page is
+			// requested.
+			if (lineToPrint != null)
+			  e.HasMorePages = true;
+			else
+			  e.HasMorePages = false;
+		}
+
+		private void mnuPortItem_Click(object sender, System.EventArgs e)
+		{
+			// Only one port item and one baud item are checked at a time. A repeated click on the
+			// current item changes nothing.
+			if ( mnuPortSelected != (sender as MenuItem) )
+			{
+				mnuPortSelected.Checked		= false;
+				mnuPortSelected.DefaultItem	= false;
+				mnuPortSelected = (sender as MenuItem);
+				mnuPortSelected.Checked 	= true;
+				mnuPortSelected.DefaultItem	= true;
+			}
+		}
+
+		private void mnuBaud_Click(object sender, System.EventArgs e)
+		{
+			if ( mnuBaudSelected != (sender as MenuItem) )
+			{
+				mnuBaudSelected.Checked		= false;
+				mnuBaudSelected.DefaultItem	= false;
+				mnuBaudSelected = (sender as MenuItem);
+				mnuBaudSelected.Checked 	= true;
+				mnuBaudSelected.DefaultItem	= true;
+			}
+		}
+
+		private void ComBaudSelectEnable (bool SelectEnable)
+		{
+			int i, c = mnuPort.MenuItems.Count;
+			for ( i = 0; i < c; i ++ )
+				mnuPort.MenuItems[i].Enabled = SelectEnable;
+
+			mnuBaud96.Enabled = SelectEnable;
+		}
+
+		private void mnuGoOffline_Click(object sender, System.EventArgs e)
+		{
+			mnuCapture_Click (mnuCapDisable, e);
+		}
+
+		private void txtCapScreen_Enter(object sender, System.EventArgs e)
+		{
+			// A press and release of Insert are sent each time the capture box gains focus,
+			// toggling the insert/overtype state.
+			Module.keybd_event(VK_INSERT, 0, KEYEVENTF_EXTENDEDKEY , 0);
+			Module.keybd_event(VK_INSERT, 0, KEYEVENTF_KEYUP | KEYEVENTF_EXTENDEDKEY, 0);
+		}
+		#endregion
+	}
+}

@@ -1,0 +1,141 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+
+/// <summary>
+/// Native entry points for the serial I/O library, C runtime string helpers, keystroke and message
+/// box calls, plus the single-instance mutex helpers.
+/// </summary>
+internal class Module
+{
+	[DllImport("kernel32.dll", CallingConvention=CallingConvention.Winapi)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	public static extern uint GetLastError();
+
+	/// <summary>
+	/// Narrow-character entry point: the name is passed as a null-terminated sbyte string. A
+	/// non-zero second argument would make this process the initial owner.
+	/// </summary>
+	[DllImport("kernel32.dll", EntryPoint="CreateMutexA", CallingConvention=CallingConvention.Winapi)]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern void* CreateMutexA(_SECURITY_ATTRIBUTES* p0, int p1, sbyte* p2);
+
+	[DllImport("kernel32.dll", CallingConvention=CallingConvention.Winapi)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	public unsafe static extern int CloseHandle(void* p0);
+
+	[DllImport("dconio.dll", CallingConvention=CallingConvention.Winapi)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	public static extern int SioPutc(int p0, sbyte p1);
+
+	[DllImport("dconio.dll", CallingConvention=CallingConvention.Winapi)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	public static extern int SioDone(int p0);
+
+	[DllImport("dconio.dll", CallingConvention=CallingConvention.Winapi)]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern int SioGets(int p0, sbyte* p1, uint p2);
+
+	[DllImport("user32.dll", CallingConvention=CallingConvention.Winapi)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	public static extern void keybd_event(byte p0, byte p1, uint p2, uint p3);
+
+	[DllImport("dconio.dll", CallingConvention=CallingConvention.Winapi)]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern int SioRxClear(int p0);
+
+	[DllImport("dconio.dll", CallingConvention=CallingConvention.Winapi)]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern int SioBaud(int p0, uint p1);
+
+	[DllImport("dconio.dll", CallingConvention=CallingConvention.Winapi)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	public static extern int SioReset(int p0, int p1, int p2);
+
+	[DllImport("dconio.dll", CallingConvention=CallingConvention.Winapi)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	public static extern int SioKeyCode(uint p0);
+
+	[DllImport("msvcrt.dll", CallingConvention=CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	public unsafe static extern sbyte* strstr(sbyte* p0, sbyte* p1);
+
+	[DllImport("msvcrt.dll", CallingConvention=CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern uint strlen(sbyte* p0);
+
+	[DllImport("msvcrt.dll", CallingConvention=CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	public unsafe static extern sbyte* strcat(sbyte* p0, sbyte* p1);
+
+	[DllImport("dconio.dll", CallingConvention=CallingConvention.Winapi)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	public static extern int SioTxClear(int p0);
+
+	[DllImport("user32.dll", CallingConvention=CallingConvention.Winapi)]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern int MessageBoxA(HWND__* p0, sbyte* p1, sbyte* p2, uint p3);
+
+	[DllImport("MSVCR100_CLR0400.dll", EntryPoint="ae", CallingConvention=CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern void RuntimeRoutine();
+
+	[DllImport("kernel32.dll", ExactSpelling=true, PreserveSig=true, SetLastError=true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	public static extern uint _WinMainCRTStartup();
+
+	/// <summary>
+	/// Fills a two-int CLimitSingleInstance in place: offset 0 holds the GetLastError value taken
+	/// right after CreateMutexA, offset 4 holds the mutex handle. The error must be read
+	/// immediately, before any other call can overwrite it.
+	/// </summary>
+	[SpecialName]
+	public unsafe static CLimitSingleInstance* ConstructLimitSingleInstance(CLimitSingleInstance* e, sbyte* strMutexName)
+	{
+		*(int*)((byte*)e + 4) = (int)CreateMutexA(null, 0, strMutexName);
+		*(int*)e = (int)GetLastError();
+		return e;
+	}
+
+	public unsafe static void DestroyLimitSingleInstance(CLimitSingleInstance* e)
+	{
+		// A zero handle means CreateMutexA failed or the object was already destroyed, so there is
+		// nothing to close.
+		uint num = (uint)(*(int*)((byte*)e + 4));
+		if (num != 0)
+		{
+			// The handle is zeroed after closing so a second destroy call does nothing instead of
+			// closing a handle value that may have been reused.
+			CloseHandle((void*)num);
+			*(int*)((byte*)e + 4) = 0;
+		}
+	}
+
+	/// <summary>
+	/// 183 is the Win32 ERROR_ALREADY_EXISTS code, which CreateMutexA leaves when a mutex of that
+	/// name already exists, meaning another instance created it first. Any other stored error,
+	/// including a failed create, counts as not running and returns 0.
+	/// </summary>
+	public unsafe static int IsAnotherInstanceRunning(CLimitSingleInstance* e)
+	{
+		return (183 == *(int*)e) ? 1 : 0;
+	}
+}
