@@ -1,6 +1,9 @@
+using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
+using System.Text;
+using System.Windows.Forms;
 
 /// <summary>
 /// Native entry points for the serial I/O library, C runtime string helpers, keystroke and message
@@ -138,4 +141,45 @@ internal class Module
 	{
 		return (183 == *(int*)e) ? 1 : 0;
 	}
+
+	/// <summary>
+	/// Runs the capture-viewer unless another instance holds the single-instance mutex, in which
+	/// case the user is told so and the program ends without a window.
+	/// </summary>
+	[STAThread]
+	public unsafe static void Main()
+	{
+		CLimitSingleInstance instance;
+		fixed (byte* name = Encoding.ASCII.GetBytes("ITL950 Master Key Capture-Viewer\0"),
+			text = Encoding.ASCII.GetBytes("The Master Key Capture-Viewer is already running.\0"))
+		{
+			ConstructLimitSingleInstance(&instance, (sbyte*)name);
+			if (IsAnotherInstanceRunning(&instance) != 0)
+				MessageBoxA(null, (sbyte*)text, (sbyte*)name, 0);
+			else
+				Application.Run(new MkeyReport.MainForm());
+			DestroyLimitSingleInstance(&instance);
+		}
+	}
+}
+
+/// <summary>
+/// The single-instance state that Module's helpers fill: the error left by CreateMutexA at
+/// offset 0 and the mutex handle at offset 4.
+/// </summary>
+[StructLayout(LayoutKind.Sequential)]
+internal struct CLimitSingleInstance
+{
+	public int LastError;
+	public int Mutex;
+}
+
+/// <summary>Windows' SECURITY_ATTRIBUTES, passed only as a null pointer.</summary>
+internal struct _SECURITY_ATTRIBUTES
+{
+}
+
+/// <summary>Windows' window handle type, passed only as a null pointer.</summary>
+internal struct HWND__
+{
 }

@@ -18,6 +18,7 @@ namespace MkeyReport
 		private const int	IDYES = 6, IDCANCEL = 2;
 		private const int	VK_INSERT = 0x2D;
 		private const uint	KEYEVENTF_EXTENDEDKEY = 1, KEYEVENTF_KEYUP = 2;
+		private const int	COM_PORTS = 16, ID_REPLY_TICKS = 5;
 
 		public static bool	PortOK;
 
@@ -61,6 +62,14 @@ namespace MkeyReport
 		private RichTextBox		txtStatus;
 		private System.ComponentModel.IContainer components;
 		private RichTextBox 	txtCapScreen;
+
+		public MainForm()
+		{
+			InitializeComponent();
+			mnuPortSelected		= mnuPortItem1;
+			mnuBaudSelected		= mnuBaud96;
+			mnuCaptureSelected	= mnuCapDisable;
+		}
 
 		protected override void Dispose(bool disposing)
 		{
@@ -389,7 +398,7 @@ namespace MkeyReport
 		public static void SendIdCmdToComPort()
 		{
 			// The thread's name must hold the port number as digits, or int.Parse throws.
-			Module.SioPutc(int.Parse(System.Threading.Thread.CurrentThread.Name), 'L');
+			Module.SioPutc(int.Parse(System.Threading.Thread.CurrentThread.Name), (sbyte)'L');
 			PortOK = true;
 		}
 
@@ -529,6 +538,154 @@ namespace MkeyReport
 				mnuPort.MenuItems[i].Enabled = SelectEnable;
 
 			mnuBaud96.Enabled = SelectEnable;
+		}
+
+		private void mnuCapture_Click(object sender, System.EventArgs e)
+		{
+			if ( mnuCaptureSelected == (sender as MenuItem) )
+				return;
+
+			if ( sender == mnuCapEnable )
+			{
+				// COMn is port n-1.
+				ActivePortNo = int.Parse(mnuPortSelected.Text.Substring(3)) - 1;
+				if ( Module.SioReset(ActivePortNo, 1024, 1024) < 0 || Module.SioBaud(ActivePortNo, uint.Parse(mnuBaudSelected.Text)) < 0 )
+				{
+					Module.SioDone(ActivePortNo);
+					txtStatus.Text = mnuPortSelected.Text + " can't be opened. ITL Machine is OFFLINE.";
+					return;
+				}
+				timer.Start();
+				txtStatus.Text = "ITL Machine is ONLINE on " + mnuPortSelected.Text + " at " + mnuBaudSelected.Text + " baud.";
+			}
+			else
+			{
+				timer.Stop();
+				Module.SioDone(ActivePortNo);
+				txtStatus.Text = "ITL Machine is OFFLINE. Select Enable in Capture menu to connect to Machine.";
+			}
+
+			mnuCaptureSelected.Checked		= false;
+			mnuCaptureSelected.DefaultItem	= false;
+			mnuCaptureSelected.Enabled		= true;
+			mnuCaptureSelected = (sender as MenuItem);
+			mnuCaptureSelected.Checked		= true;
+			mnuCaptureSelected.DefaultItem	= true;
+			mnuCaptureSelected.Enabled		= false;
+			ComBaudSelectEnable (sender == mnuCapDisable);
+		}
+
+		private unsafe void timer_Tick(object sender, System.EventArgs e)
+		{
+			// While Auto Detect waits for the reply to the ID command, the port is read only once
+			// the machine has had some ticks to send the whole reply.
+			if ( !PortCheckIsDone && ++timerCnt < ID_REPLY_TICKS )
+				return;
+
+			sbyte* buf = stackalloc sbyte[1025];
+			int n = Module.SioGets(ActivePortNo, buf, 1024);
+			buf[n > 0 ? n : 0] = 0;
+			if ( !PortCheckIsDone )
+			{
+				ITLFoundByAuto = new string(buf).Contains("ITL");
+				PortCheckIsDone = true;
+			}
+			else if ( n > 0 )
+			{
+				txtCapScreen.AppendText(new string(buf));
+				txtCapScreen.Modified = true;
+			}
+		}
+
+		private void mnuPort_Select(object sender, System.EventArgs e)
+		{
+			// While capturing, the port is held and the items stay disabled as they are.
+			if ( mnuCaptureSelected == mnuCapEnable )
+				return;
+
+			mnuPort.MenuItems.Clear();
+			for ( int i = 0; i < COM_PORTS; i ++ )
+			{
+				if ( Module.SioReset(i, 1024, 1024) < 0 )
+					continue;
+				Module.SioDone(i);
+
+				string name = "COM" + (i + 1);
+				if ( name == mnuPortSelected.Text )
+					mnuPort.MenuItems.Add(mnuPortSelected);
+				else if ( i == 0 )
+					mnuPort.MenuItems.Add(mnuPortItem1);
+				else
+					mnuPort.MenuItems.Add(name, new System.EventHandler(mnuPortItem_Click));
+			}
+		}
+
+		private void mnuAutoDetect_Click(object sender, System.EventArgs e)
+		{
+			mnuCapture_Click (mnuCapDisable, e);
+			ITLFoundByAuto = false;
+			for ( int i = 0; i < COM_PORTS && !ITLFoundByAuto; i ++ )
+			{
+				if ( Module.SioReset(i, 1024, 1024) < 0 )
+					continue;
+				Module.SioBaud(i, uint.Parse(mnuBaudSelected.Text));
+				Module.SioRxClear(i);
+				ActivePortNo = i;
+
+				Thread IdThread = new Thread(new ThreadStart(SendIdCmdToComPort));
+				IdThread.Name = i.ToString();
+				IdThread.Start();
+				IdThread.Join();
+
+				PortCheckIsDone = false;
+				timerCnt = 0;
+				timer.Start();
+				while ( !PortCheckIsDone )
+				{
+					Application.DoEvents();
+					Thread.Sleep(10);
+				}
+				timer.Stop();
+				Module.SioDone(i);
+			}
+
+			if ( ITLFoundByAuto )
+			{
+				string name = "COM" + (ActivePortNo + 1);
+				mnuPort_Select (mnuPort, e);
+				foreach ( MenuItem item in mnuPort.MenuItems )
+					if ( item.Text == name )
+						mnuPortItem_Click (item, e);
+				txtStatus.Text = "ITL Machine found on " + name + ". Select Enable in Capture menu to connect to Machine.";
+			}
+			else
+				txtStatus.Text = "No ITL Machine found on any port. The port setting is unchanged.";
+		}
+
+		private unsafe void mnuHelp_Click(object sender, System.EventArgs e)
+		{
+			string	capture = " Master Key report:\n\n"
+				+ "1. Connect the machine to a COM port of this computer.\n"
+				+ "2. Pick that port in Settings > Port, or let Settings > Auto Detect find it.\n"
+				+ "3. Select Enable in the Capture menu; the status line shows the port and baud.\n"
+				+ "4. Have the machine send its Master Key report; it appears on the capture screen.\n"
+				+ "5. Save it with File > Save Capture to File, or print it.";
+			string	text;
+
+			if ( sender == mnuHelpGen950C )
+				text = "To capture an ITL 950C" + capture;
+			else if ( sender == mnuHelpGen950 )
+				text = "To capture an ITL 950" + capture;
+			else if ( sender == mnuHelpReport )
+				text = "File > Print Master Key Report prints the capture screen as it stands:\n"
+					+ "each line of the screen is one printed line in the screen's font,\n"
+					+ "as many lines as fit on a page, going on to further pages.";
+			else
+				text = "ITL950 Master Key Capture-Viewer, version " + Application.ProductVersion + "\n\n"
+					+ "Captures the Master Key report of an ITL 950 or 950C from a serial port,\n"
+					+ "and saves, opens and prints it.";
+
+			MessageBoxA (null, text, (sender as MenuItem).Text.Replace("&", ""), 0);
 		}
 
 		private void mnuGoOffline_Click(object sender, System.EventArgs e)
