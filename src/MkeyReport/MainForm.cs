@@ -540,6 +540,17 @@ namespace MkeyReport
 			mnuBaud96.Enabled = SelectEnable;
 		}
 
+		// Opens the port at the checked baud; a port that fails either step is released.
+		private bool OpenComPort(int PortNo)
+		{
+			if ( Module.SioReset(PortNo, 1024, 1024) < 0 || Module.SioBaud(PortNo, uint.Parse(mnuBaudSelected.Text)) < 0 )
+			{
+				Module.SioDone(PortNo);
+				return false;
+			}
+			return true;
+		}
+
 		private void mnuCapture_Click(object sender, System.EventArgs e)
 		{
 			if ( mnuCaptureSelected == (sender as MenuItem) )
@@ -549,9 +560,8 @@ namespace MkeyReport
 			{
 				// COMn is port n-1.
 				ActivePortNo = int.Parse(mnuPortSelected.Text.Substring(3)) - 1;
-				if ( Module.SioReset(ActivePortNo, 1024, 1024) < 0 || Module.SioBaud(ActivePortNo, uint.Parse(mnuBaudSelected.Text)) < 0 )
+				if ( !OpenComPort(ActivePortNo) )
 				{
-					Module.SioDone(ActivePortNo);
 					txtStatus.Text = mnuPortSelected.Text + " can't be opened. ITL Machine is OFFLINE.";
 					return;
 				}
@@ -626,9 +636,8 @@ namespace MkeyReport
 			ITLFoundByAuto = false;
 			for ( int i = 0; i < COM_PORTS && !ITLFoundByAuto; i ++ )
 			{
-				if ( Module.SioReset(i, 1024, 1024) < 0 )
+				if ( !OpenComPort(i) )
 					continue;
-				Module.SioBaud(i, uint.Parse(mnuBaudSelected.Text));
 				Module.SioRxClear(i);
 				ActivePortNo = i;
 
