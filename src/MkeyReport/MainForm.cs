@@ -491,15 +491,14 @@ namespace MkeyReport
 				float yPos = (float)(txtCapScreen.Font.Height * i + 75);
 				e.Graphics.DrawString (lineToPrint, txtCapScreen.Font, Brushes.Black, 75, yPos, new StringFormat());
 				i++;
-				// No further line is read once the page is full. The line already read stays in
-				// lineToPrint, so the next page begins with it and nothing is skipped.
+				// No further line is read once the page is full, so the next page begins with the
+				// line after the last one printed and nothing is skipped.
 				if (i < FontHeight)  
 					lineToPrint = streamToPrint.ReadLine();
 			}
 
-			// A line left over after the loop means the page filled up, so another page is
-			// requested.
-			if (lineToPrint != null)
+			// Another page is requested only when the reader still holds a line for it.
+			if (streamToPrint.Peek() != -1)
 			  e.HasMorePages = true;
 			else
 			  e.HasMorePages = false;
