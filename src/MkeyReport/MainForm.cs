@@ -398,7 +398,7 @@ namespace MkeyReport
 		public static void SendIdCmdToComPort()
 		{
 			// The thread's name must hold the port number as digits, or int.Parse throws.
-			Module.SioPutc(int.Parse(System.Threading.Thread.CurrentThread.Name), (sbyte)'L');
+			Module.SioPutc(int.Parse(Thread.CurrentThread.Name), (sbyte)'L');
 			PortOK = true;
 		}
 
@@ -479,21 +479,21 @@ namespace MkeyReport
 			string lineToPrint = null;
 			// This is the number of lines that fit on one page. With a 900-unit margin height and
 			// a 15-unit font it is 60, so lines 0 to 59 print.
-			float FontHeight = (float)e.MarginBounds.Height / (float)txtCapScreen.Font.Height;
+			float linesPerPage = (float)e.MarginBounds.Height / txtCapScreen.Font.Height;
 			int i = 0;
 
 			lineToPrint = streamToPrint.ReadLine();
-			while (i < FontHeight && lineToPrint != null)
+			while (i < linesPerPage && lineToPrint != null)
 			{
 				// Each line is placed one font height below the previous one, starting 75 units
 				// down and 75 units in. With a 15-unit font, line 3 on the page sits at 15*2+75 =
 				// 105.
-				float yPos = (float)(txtCapScreen.Font.Height * i + 75);
+				float yPos = txtCapScreen.Font.Height * i + 75;
 				e.Graphics.DrawString (lineToPrint, txtCapScreen.Font, Brushes.Black, 75, yPos, new StringFormat());
 				i++;
 				// No further line is read once the page is full, so the next page begins with the
 				// line after the last one printed and nothing is skipped.
-				if (i < FontHeight)  
+				if (i < linesPerPage)  
 					lineToPrint = streamToPrint.ReadLine();
 			}
 
