@@ -110,11 +110,10 @@ internal class Module
 	/// right after CreateMutexA, offset 4 holds the mutex handle. The error must be read
 	/// immediately, before any other call can overwrite it.
 	/// </summary>
-	[SpecialName]
 	public unsafe static CLimitSingleInstance* ConstructLimitSingleInstance(CLimitSingleInstance* e, sbyte* strMutexName)
 	{
-		*(int*)((byte*)e + 4) = (int)CreateMutexA(null, 0, strMutexName);
-		*(int*)e = (int)GetLastError();
+		e->Mutex = (int)CreateMutexA(null, 0, strMutexName);
+		e->LastError = (int)GetLastError();
 		return e;
 	}
 
@@ -122,13 +121,12 @@ internal class Module
 	{
 		// A zero handle means CreateMutexA failed or the object was already destroyed, so there is
 		// nothing to close.
-		uint num = (uint)(*(int*)((byte*)e + 4));
-		if (num != 0)
+		if (e->Mutex != 0)
 		{
 			// The handle is zeroed after closing so a second destroy call does nothing instead of
 			// closing a handle value that may have been reused.
-			CloseHandle((void*)num);
-			*(int*)((byte*)e + 4) = 0;
+			CloseHandle((void*)(uint)e->Mutex);
+			e->Mutex = 0;
 		}
 	}
 
@@ -139,7 +137,7 @@ internal class Module
 	/// </summary>
 	public unsafe static int IsAnotherInstanceRunning(CLimitSingleInstance* e)
 	{
-		return (183 == *(int*)e) ? 1 : 0;
+		return (183 == e->LastError) ? 1 : 0;
 	}
 
 	/// <summary>
