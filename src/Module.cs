@@ -23,47 +23,47 @@ internal class Module
 	[DllImport("kernel32.dll", EntryPoint="CreateMutexA", CallingConvention=CallingConvention.Winapi)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	public unsafe static extern void* CreateMutexA(_SECURITY_ATTRIBUTES* p0, int p1, sbyte* p2);
+	public unsafe static extern void* CreateMutexA(_SECURITY_ATTRIBUTES* lpMutexAttributes, int bInitialOwner, sbyte* lpName);
 
 	[DllImport("kernel32.dll", CallingConvention=CallingConvention.Winapi)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-	public unsafe static extern int CloseHandle(void* p0);
+	public unsafe static extern int CloseHandle(void* hObject);
 
 	[DllImport("dconio.dll", CallingConvention=CallingConvention.Winapi)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-	public static extern int SioPutc(int p0, sbyte p1);
+	public static extern int SioPutc(int port, sbyte ch);
 
 	[DllImport("dconio.dll", CallingConvention=CallingConvention.Winapi)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-	public static extern int SioDone(int p0);
+	public static extern int SioDone(int port);
 
 	[DllImport("dconio.dll", CallingConvention=CallingConvention.Winapi)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	public unsafe static extern int SioGets(int p0, sbyte* p1, uint p2);
+	public unsafe static extern int SioGets(int port, sbyte* buffer, uint size);
 
 	[DllImport("user32.dll", CallingConvention=CallingConvention.Winapi)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-	public static extern void keybd_event(byte p0, byte p1, uint p2, uint p3);
+	public static extern void keybd_event(byte bVk, byte bScan, uint dwFlags, uint dwExtraInfo);
 
 	[DllImport("dconio.dll", CallingConvention=CallingConvention.Winapi)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern int SioRxClear(int p0);
+	public static extern int SioRxClear(int port);
 
 	[DllImport("dconio.dll", CallingConvention=CallingConvention.Winapi)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern int SioBaud(int p0, uint p1);
+	public static extern int SioBaud(int port, uint baud);
 
 	[DllImport("dconio.dll", CallingConvention=CallingConvention.Winapi)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-	public static extern int SioReset(int p0, int p1, int p2);
+	public static extern int SioReset(int port, int rxQueue, int txQueue);
 
 	[DllImport("dconio.dll", CallingConvention=CallingConvention.Winapi)]
 	[SuppressUnmanagedCodeSecurity]
@@ -73,27 +73,27 @@ internal class Module
 	[DllImport("msvcrt.dll", CallingConvention=CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-	public unsafe static extern sbyte* strstr(sbyte* p0, sbyte* p1);
+	public unsafe static extern sbyte* strstr(sbyte* str, sbyte* strSearch);
 
 	[DllImport("msvcrt.dll", CallingConvention=CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	public unsafe static extern uint strlen(sbyte* p0);
+	public unsafe static extern uint strlen(sbyte* str);
 
 	[DllImport("msvcrt.dll", CallingConvention=CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-	public unsafe static extern sbyte* strcat(sbyte* p0, sbyte* p1);
+	public unsafe static extern sbyte* strcat(sbyte* strDestination, sbyte* strSource);
 
 	[DllImport("dconio.dll", CallingConvention=CallingConvention.Winapi)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-	public static extern int SioTxClear(int p0);
+	public static extern int SioTxClear(int port);
 
 	[DllImport("user32.dll", CallingConvention=CallingConvention.Winapi)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	public unsafe static extern int MessageBoxA(HWND__* p0, sbyte* p1, sbyte* p2, uint p3);
+	public unsafe static extern int MessageBoxA(HWND__* hWnd, sbyte* lpText, sbyte* lpCaption, uint uType);
 
 	[DllImport("MSVCR100_CLR0400.dll", EntryPoint="ae", CallingConvention=CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
