@@ -165,8 +165,7 @@ public class MainFormTests : IDisposable
 			do
 			{
 				e = new PrintPageEventArgs(g, margins, new Rectangle(0, 0, 700, 900), null);
-				typeof(MainForm).GetMethod("toPrintDoc_PrintPage", BindingFlags.NonPublic | BindingFlags.Instance)
-					.Invoke(form, new object[] { Get<PrintDocument>(form, "toPrintDoc"), e });
+				Click("toPrintDoc_PrintPage", Get<PrintDocument>(form, "toPrintDoc"), e);
 				next.Add(reader.Peek());
 			} while (e.HasMorePages && next.Count < 10);
 		}
